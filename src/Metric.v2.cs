@@ -89,7 +89,7 @@ namespace Fendatro {
         }
 
         /// <summary>
-        /// Reading a value resets it to zero. The text is built but not output.
+        /// Reading a value resets it to zero.
         /// </summary>
         void Print(int scale) {
             string line = "metric:";
@@ -108,6 +108,7 @@ namespace Fendatro {
                 }
                 line += ">";
             }
+            SuperController.LogMessage(line);
         }
     }
 }
