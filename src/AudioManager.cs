@@ -23,6 +23,10 @@ namespace Fendatro {
         /// later still reaches it through OnBundleLoaded.
         /// </summary>
         public static void LoadBundle(Mechanics host) {
+            if (liveHosts.Count == 0) {
+                SuperController.singleton.onAtomAddedHandlers += OnAtomsChanged;
+                SuperController.singleton.onAtomRemovedHandlers += OnAtomsChanged;
+            }
             liveHosts.Add(host);
             if (footstepBundle != null && footstepBundle.assetBundle != null) {
                 host.audio.OnBundleReady();
@@ -43,6 +47,10 @@ namespace Fendatro {
 
         public static void ReleaseBundle(Mechanics host) {
             liveHosts.Remove(host);
+            if (liveHosts.Count == 0) {
+                SuperController.singleton.onAtomAddedHandlers -= OnAtomsChanged;
+                SuperController.singleton.onAtomRemovedHandlers -= OnAtomsChanged;
+            }
             // Clip lists are dropped for every released host, even when the bundle stays loaded
             // for others, so a released host never holds assets that may be unloaded.
             host.audio.clips = null;
@@ -100,6 +108,10 @@ namespace Fendatro {
         /// Re-scans every registered instance's chosen <see cref="soundProducers"/> mode against the scene's current
         /// atoms, so atoms spawned (or removed) after an instance loaded get/lose its footstep colliders.
         /// </summary>
+        private static void OnAtomsChanged(Atom atom) {
+            RescanSoundProducers();
+        }
+
         public static void RescanSoundProducers() {
             foreach (var host in liveHosts)
                 host.audio.ApplyProducers(host.audio.jsSoundProducers.val);
