@@ -72,8 +72,8 @@ namespace Fendatro
             rToeRest = rToe.localEulerAngles;
 
             enabledParam = new JSONStorableBool("enabled", true);
-            lFootSlopeDelta = new JSONStorableFloat("lFootSlopeDelta", 0, v => Apply(), 0, 60);
-            rFootSlopeDelta = new JSONStorableFloat("rFootSlopeDelta", 0, v => Apply(), 0, 60);
+            lFootSlopeDelta = new JSONStorableFloat("lFootSlopeDelta", 0, v => Apply(), 0, 90);
+            rFootSlopeDelta = new JSONStorableFloat("rFootSlopeDelta", 0, v => Apply(), 0, 90);
             footSlopeMax = new JSONStorableFloat("footSlopeMax", 60, v => Apply(), 0, 90);
             autoCalculateDeltas = new JSONStorableBool("autoCalculateDeltas", true, v => Reapply(v));
             heightAdjustMode = new JSONStorableStringChooser("heightAdjustMode", new List<string> { "Off", "Hip", "Atom" }, "Hip", "Height Adjust", v => Apply());
