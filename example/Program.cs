@@ -60,4 +60,5 @@ heel.OnCollisionEnter(new Collision(floor.GetComponentInChildren<Collider>(), ne
 Frame.Run(60);
 plugin.manager.RemovePlugin(plugin);
 Frame.Run();
+Console.Write("Plug-in removed. ");
 Report(eve);

@@ -83,6 +83,7 @@ namespace Fendatro
             footStepsEnabled = new JSONStorableBool("footStepsEnabled", true, SetFootStepsEnabled);
             spatialBlend = new JSONStorableFloat("spatialBlend", 1, v => heels.ForEach(h => h.GetComponent<AudioSource>().spatialBlend = v), 0, 1);
             audio = new AudioManager();
+            audio.ApplyProducers(audio.jsSoundProducers.val);
 
             storablesOrdered = new List<JSONStorableParam>
             {

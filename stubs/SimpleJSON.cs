@@ -54,7 +54,7 @@ namespace SimpleJSON
         public override void Add(string key, JSONNode item) => dict[key] = item;
         public bool HasKey(string key) => dict.ContainsKey(key);
         public IEnumerable<string> Keys => dict.Keys;
-        public override string ToString() => "{" + string.Join(",", dict.Select(kv => Quote(kv.Key) + ":" + kv.Value)) + "}";
+        public override string ToString() => "{" + string.Join(",", dict.Select(kv => Quote(kv.Key) + ":" + kv.Value.ToString())) + "}";
     }
 
     public static class JSON
