@@ -19,8 +19,9 @@ namespace Tests
             Assert.Same(Item(eve, "Stiletto"), m.currentItem);
             Assert.Equal(Delta(0.08f, FootLength), Slope(eve), 3);
 
-            Grid(plugin).GetComponent<UIDynamicSliderSimple>(0, 1).slider.value = 10;
-            Assert.Equal(10 + Delta(0.08f, FootLength), Slope(eve), 3);
+            Grid(plugin).GetComponent<UIDynamicSliderSimple>(1, 0).slider.value = 0.12f;
+            Assert.Equal(Delta(0.12f, FootLength), Slope(eve), 3);
+            Assert.Equal(0.12f, HipRaise(eve), 4);
             m.toe.SetValue(0, -5);
             Assert.Equal(-5, Grid(plugin).GetComponent<UIDynamicSliderSimple>(0, 2).slider.value);
 
@@ -28,7 +29,7 @@ namespace Tests
             Assert.Equal(20, plugin.uiOrdered.Count);
             Assert.Contains("Stiletto", plugin.toggleItemButton.label);
             Tab(plugin, 0);
-            Assert.Equal(10, Grid(plugin).GetComponent<UIDynamicSliderSimple>(0, 1).slider.value);
+            Assert.Equal(0.12f, Grid(plugin).GetComponent<UIDynamicSliderSimple>(1, 0).slider.value);
         }
 
         [Fact]
