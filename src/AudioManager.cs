@@ -104,14 +104,14 @@ namespace Fendatro {
             jsBasePitch = new JSONStorableFloat("Base Pitch", 1, 0, 2);
         }
 
-        /// <summary>
-        /// Re-scans every registered instance's chosen <see cref="soundProducers"/> mode against the scene's current
-        /// atoms, so atoms spawned (or removed) after an instance loaded get/lose its footstep colliders.
-        /// </summary>
         private static void OnAtomsChanged(Atom atom) {
             RescanSoundProducers();
         }
 
+        /// <summary>
+        /// Re-scans every registered instance's chosen <see cref="soundProducers"/> mode against the scene's current
+        /// atoms, so atoms spawned (or removed) after an instance loaded get/lose its footstep colliders.
+        /// </summary>
         public static void RescanSoundProducers() {
             foreach (var host in liveHosts)
                 host.audio.ApplyProducers(host.audio.jsSoundProducers.val);

@@ -242,9 +242,14 @@ namespace Fendatro
             {
                 return;
             }
-            lFootSlopeDelta.valNoCallback = Mathf.Asin(Mathf.Min(1, heel.val[1] / lToe.localPosition.magnitude)) * Mathf.Rad2Deg;
-            rFootSlopeDelta.valNoCallback = Mathf.Asin(Mathf.Min(1, heel.val[1] / rToe.localPosition.magnitude)) * Mathf.Rad2Deg;
+            lFootSlopeDelta.valNoCallback = SlopeDelta(lToe);
+            rFootSlopeDelta.valNoCallback = SlopeDelta(rToe);
             Apply();
+        }
+
+        float SlopeDelta(Transform toeBone)
+        {
+            return Mathf.Asin(Mathf.Min(1, heel.val[1] / toeBone.localPosition.magnitude)) * Mathf.Rad2Deg;
         }
 
         void Reapply(bool recalculate)
