@@ -283,7 +283,7 @@ namespace Fendatro
             }
         }
 
-        IEnumerable<VectorN> Vectors => new[] { heel, foot, toe };
+        internal IEnumerable<VectorN> Vectors => new[] { heel, foot, toe };
 
         /// <summary>
         /// The current item's stored values, else its preset, else the defaults.

@@ -31,7 +31,7 @@ namespace Fendatro
             this.plugin = plugin;
             this.mechanics = mechanics;
             itemChooser = new JSONStorableStringChooser("item", new List<string>(), "None", "Item", OnItemPicked);
-            rows = new[] { mechanics.heel, mechanics.foot, mechanics.toe };
+            rows = mechanics.Vectors.ToArray();
             rowSyncs = rows.Select((v, row) => (VectorN.SetVectorCallback)(_ => SyncRow(row))).ToArray();
         }
 
