@@ -86,7 +86,7 @@ namespace Fendatro
                 // Once refuse is set, Start and OnEnable only switch the plugin off and Update
                 // does nothing.
                 refuse = true;
-                Log.e(logTag, $"{containingAtom.name} init error: {e.Message}; disabling person plugin instance.");
+                Log.e(logTag, $"{containingAtom?.name} init error: {e.Message}; disabling person plugin instance.");
             }
         }
 
@@ -256,7 +256,10 @@ namespace Fendatro
                 }
 
                 mechanics.Release();
-                mechanics.ui = null;
+                if (mechanics.ui == ui)
+                {
+                    mechanics.ui = null;
+                }
                 ui?.OnDestroy();
             }
         }
@@ -295,6 +298,11 @@ namespace Fendatro
             }
             catch (Exception e)
             {
+                if (personMechanics.TryGetValue(atom, out Mechanics mech))
+                {
+                    personMechanics.Remove(atom);
+                    mech.Release();
+                }
                 Log.e(logTag, $"{atom.name} init error: {e.Message}; person skipped till re-enable.");
             }
         }

@@ -203,10 +203,12 @@ namespace Fendatro {
 
         public void RemoveUIArray(UIArray arr) {
             leftUIElements.Remove(arr.transform);
-            // The spacer is assumed to live on the right; a null spacer, returned when the heights
-            // already matched, makes this throw.
-            rightUIElements.Remove(arr.spacer.transform);
-            UnityEngine.Object.Destroy(arr.spacer.gameObject);
+            // The spacer is assumed to live on the right; it is null when the heights already
+            // matched.
+            if (arr.spacer != null) {
+                rightUIElements.Remove(arr.spacer.transform);
+                UnityEngine.Object.Destroy(arr.spacer.gameObject);
+            }
             UnityEngine.Object.Destroy(arr.gameObject);
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Fendatro;
 using UnityEngine;
@@ -51,6 +52,12 @@ namespace Tests
             Assert.All(settings, c => Assert.True(c == null));
             Assert.Equal(heel.Count, plugin.leftUIElements.Count + plugin.rightUIElements.Count);
             Assert.Equal(heights, (um.leftUIHeight, um.rightUIHeight));
+
+            um.AddUIHeight(um.GetUIHeight(Grid(plugin)) - UIManager.vam_padding, true);
+            var level = um.CreateUIArray<UIArray>(Grid(plugin).gameObject);
+            Assert.Null(level.spacer);
+            um.ClearUI(new List<MonoBehaviour> { level });
+            Assert.True(level == null);
         }
 
         [Fact]
