@@ -1,7 +1,4 @@
-using SimpleJSON;
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
