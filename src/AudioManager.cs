@@ -130,11 +130,11 @@ namespace Fendatro {
         public void ApplyLibrary(string library) {
             if (footstepBundle == null || footstepBundle.assetBundle == null) return;
             var bundle = footstepBundle.assetBundle;
-            var ret = bundle
+            var clipNames = bundle
                 .GetAllAssetNames()
                 .Where(x => x.EndsWith(".ogg") || x.EndsWith(".wav") || x.EndsWith(".mp3"))
                 .Where(x => x.Split('/')[2] == library);
-            clips = ret.Select(x => bundle.LoadAsset<AudioClip>(x)).ToList();
+            clips = clipNames.Select(x => bundle.LoadAsset<AudioClip>(x)).ToList();
             remainingClips = new List<AudioClip>(clips);
         }
 

@@ -63,7 +63,7 @@ namespace Fendatro
                     // The static scene-loaded handler is hooked only by the first scene-mode
                     // instance and unhooked by the last in OnDestroy, so several scene plugins
                     // never register it twice.
-                    if (hasInstanceCount++ == 0)
+                    if (sceneInstanceCount++ == 0)
                     {
                         SuperController.singleton.onSceneLoadedHandlers += OnSceneLoadedStatic;
                     }
@@ -233,7 +233,7 @@ namespace Fendatro
             {
                 SuperController.singleton.onAtomRemovedHandlers -= OnAtomRemoved;
                 SuperController.singleton.onAtomUIDRenameHandlers -= OnAtomUIDRename;
-                if (--hasInstanceCount == 0)
+                if (--sceneInstanceCount == 0)
                 {
                     SuperController.singleton.onSceneLoadedHandlers -= OnSceneLoadedStatic;
                 }
@@ -353,7 +353,7 @@ namespace Fendatro
             }
         }
 
-        static int hasInstanceCount;
+        static int sceneInstanceCount;
         static void OnSceneLoadedStatic()  // onSceneLoadedHandlers
         {
             var presets = new Dictionary<string, string>();
@@ -488,13 +488,13 @@ namespace Fendatro
                 return;
             }
 
-            var val = chooser.choices;
-            popup.numPopupValues = val.Count;
+            var choices = chooser.choices;
+            popup.numPopupValues = choices.Count;
 
-            for (int i = 0; i < val.Count; i++)
+            for (int i = 0; i < choices.Count; i++)
             {
-                popup.setPopupValue(i, val[i]);
-                popup.setDisplayPopupValue(i, val[i]);
+                popup.setPopupValue(i, choices[i]);
+                popup.setDisplayPopupValue(i, choices[i]);
             }
         }
 
@@ -560,12 +560,12 @@ namespace Fendatro
             sp.height = 40f;
             res.Add(sp);
 
-            var promo = uiManager.CreateSimpleTextField("Foot Steps", false, 40f);
-            promo.UItext.alignment = TextAnchor.MiddleCenter;
-            var le = promo.GetComponent<LayoutElement>();
+            var header = uiManager.CreateSimpleTextField("Foot Steps", false, 40f);
+            header.UItext.alignment = TextAnchor.MiddleCenter;
+            var le = header.GetComponent<LayoutElement>();
             // 1064 wide lets the header span both columns of the panel.
             le.minWidth = le.preferredWidth = 1064f;
-            res.Add(promo);
+            res.Add(header);
 
             // The right-side spacer balances the left-side header so the two columns stay in step.
             sp = CreateSpacer(true);

@@ -220,11 +220,11 @@ namespace Fendatro {
                 } else if (ui is UIDynamicTextField) {
                     script.RemoveTextField(ui as UIDynamicTextField);
                 } else if (ui is UIDynamicInputField) {
-                    var val = ui as UIDynamicInputField;
+                    var field = ui as UIDynamicInputField;
                     // The storable's link to the field is cleared before destruction so it no
                     // longer writes into a destroyed input field.
-                    if (val.jss != null) {
-                        val.jss.inputField = null;
+                    if (field.jss != null) {
+                        field.jss.inputField = null;
                     }
                     RemoveUI(ui);
                 } else if (ui is UIDynamicPopup) {
@@ -383,10 +383,10 @@ namespace Fendatro {
             this.rows = rows;
         }
 
-        public void Init(UIArrayParams val) {
-            this.UIName = val.uiName;
-            this.cols = val.cols;
-            this.rows = val.rows;
+        public void Init(UIArrayParams initParams) {
+            this.UIName = initParams.uiName;
+            this.cols = initParams.cols;
+            this.rows = initParams.rows;
         }
 
         /// <summary>

@@ -71,7 +71,7 @@ namespace Fendatro {
             UnityEngine.Object.Destroy(arr);
             tab.Attach(ui);
             tab.Init();
-            tab.Bond(menuItems);
+            tab.Bind(menuItems);
             return tab;
         }
 
@@ -83,7 +83,7 @@ namespace Fendatro {
             (components[tabId] as UnityEngine.UI.Button).interactable = false;
         }
 
-        protected void Bond(string[] menuItems) {
+        protected void Bind(string[] menuItems) {
             int i = 0;
             // menuItems must have at least as many entries as buttons; the count matches because
             // cols was menuItems.Length.
