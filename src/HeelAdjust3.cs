@@ -563,8 +563,8 @@ namespace Fendatro
             var header = uiManager.CreateSimpleTextField("Foot Steps", false, 40f);
             header.UItext.alignment = TextAnchor.MiddleCenter;
             var le = header.GetComponent<LayoutElement>();
-            // 1064 wide lets the header span both columns of the panel.
-            le.minWidth = le.preferredWidth = 1064f;
+            // maxWidth (1064) lets the header span both columns of the panel.
+            le.minWidth = le.preferredWidth = UIManager.maxWidth;
             res.Add(header);
 
             // The right-side spacer balances the left-side header so the two columns stay in step.

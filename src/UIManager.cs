@@ -295,7 +295,7 @@ namespace Fendatro {
         public float GetUIHeight(MonoBehaviour uid) {
             // Throws if the element has no LayoutElement on its own transform; children are not
             // searched.
-            return uid.transform.transform.GetComponent<LayoutElement>().preferredHeight;
+            return uid.transform.GetComponent<LayoutElement>().preferredHeight;
         }
 
         public UIDynamic AlignHeight(float HeightAddition = 0.0f) {
@@ -333,7 +333,7 @@ namespace Fendatro {
         public static void DisableScrollOnText(UIDynamicTextField target) {
             // Walks three parents up from the text to the field's scroll view; it relies on the
             // prefab's fixed nesting.
-            var sr = target.UItext.transform.parent.transform.parent.transform.parent.GetComponent<ScrollRect>();
+            var sr = target.UItext.transform.parent.parent.parent.GetComponent<ScrollRect>();
             if (sr != null) {
                 sr.horizontal = sr.vertical = false;
             }
