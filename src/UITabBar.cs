@@ -91,10 +91,10 @@ namespace Fendatro {
                 button.GetComponentInChildren<UnityEngine.UI.Text>().text = menuItems[i];
                 // The index is copied so each closure keeps its own value instead of the shared
                 // loop variable.
-                var tmp = i;
+                var index = i;
                 button.onClick.RemoveAllListeners();
                 button.onClick.AddListener(() => {
-                    TabActivate(tmp);
+                    TabActivate(index);
                 });
                 i++;
             }

@@ -52,8 +52,7 @@ namespace Fendatro {
                 JSONArray ja = jc[name].AsArray;
                 // A length mismatch is only logged; the shared prefix is still loaded.
                 if (ja.Count != val.Length) {
-                    string warn = string.Format("JSON data \"{0}\" JA[{1}] != VectorN[{2}], possibly saved in other version.", name, ja.Count, val.Length);
-                    Log.u(warn);
+                    Log.u(string.Format("JSON data \"{0}\" JA[{1}] != VectorN[{2}], possibly saved in other version.", name, ja.Count, val.Length));
                 }
                 // For example, a stored array of 2 values into a dim of 3 loads values 0 and 1 and
                 // resets value 2 to its default.
